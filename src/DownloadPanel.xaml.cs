@@ -16,6 +16,7 @@ using VD.Core.Settings;
 using System.Windows.Threading;
 using System.Collections.Generic;
 using VD.Core.Tasks;
+using System.Runtime.CompilerServices;
 
 namespace VDownloader.UI {
     /// <summary>
@@ -54,6 +55,43 @@ namespace VDownloader.UI {
 
 
             TaskManager.Instance.TaskListChanged += Instance_TaskListChanged;
+
+            // The saved widths, under the names of the width properties below.
+            foreach (GridViewColumn column in grdDownloadList.Columns) {
+                int width = ApplicationSettings.Instance.GetColumnWidth(new string(((FrameworkElement)column.Header).Name.Where(x => !char.IsDigit(x)).ToArray()));
+                if (width > 0)
+                    column.Width = width;
+            }
+        }
+
+        // The column widths that GVColumnHeader_PreviewMouseLeftButtonUp writes, kept in the settings.
+        public int PriorityIndexColumnVisible { get { return GetColumnWidth(); } set { SetColumnWidth(value); } }
+        public int HelpColumnVisible { get { return GetColumnWidth(); } set { SetColumnWidth(value); } }
+        public int IconColumnVisible { get { return GetColumnWidth(); } set { SetColumnWidth(value); } }
+        public int VideoColumnVisible { get { return GetColumnWidth(); } set { SetColumnWidth(value); } }
+        public int ProgressColumnVisible { get { return GetColumnWidth(); } set { SetColumnWidth(value); } }
+        public int EtaColumnVisible { get { return GetColumnWidth(); } set { SetColumnWidth(value); } }
+        public int StatusInfoColumnVisible { get { return GetColumnWidth(); } set { SetColumnWidth(value); } }
+        public int OriginalFileSize { get { return GetColumnWidth(); } set { SetColumnWidth(value); } }
+        public int VideoLengthColumnVisible { get { return GetColumnWidth(); } set { SetColumnWidth(value); } }
+        public int OutputFormatColumnVisible { get { return GetColumnWidth(); } set { SetColumnWidth(value); } }
+        public int CreatedColumnVisible { get { return GetColumnWidth(); } set { SetColumnWidth(value); } }
+        public int FileNameColumnVisible { get { return GetColumnWidth(); } set { SetColumnWidth(value); } }
+        public int FolderPathColumnVisible { get { return GetColumnWidth(); } set { SetColumnWidth(value); } }
+        public int FilePathColumnVisible { get { return GetColumnWidth(); } set { SetColumnWidth(value); } }
+        public int VideoBitrateColumnVisible { get { return GetColumnWidth(); } set { SetColumnWidth(value); } }
+        public int WidthColumnVisible { get { return GetColumnWidth(); } set { SetColumnWidth(value); } }
+        public int HeightColumnVisible { get { return GetColumnWidth(); } set { SetColumnWidth(value); } }
+        public int AudioCodecColumnVisible { get { return GetColumnWidth(); } set { SetColumnWidth(value); } }
+        public int SampleRateColumnVisible { get { return GetColumnWidth(); } set { SetColumnWidth(value); } }
+        public int AudioBitrateColumnVisible { get { return GetColumnWidth(); } set { SetColumnWidth(value); } }
+
+        private int GetColumnWidth([CallerMemberName] string name = null) {
+            return ApplicationSettings.Instance.GetColumnWidth(name);
+        }
+
+        private void SetColumnWidth(int width, [CallerMemberName] string name = null) {
+            ApplicationSettings.Instance.SetColumnWidth(name, width);
         }
 
         void Instance_TaskListChanged(object sender, NotifyCollectionChangedEventArgs e) {

@@ -152,7 +152,7 @@ namespace VDownloader.UI
 
             SearchPanelViewModel viewModel = (SearchPanelViewModel)DataContext;
 
-            KeyBinding keyBind = new KeyBinding(viewModel.DownloadVideoCommand, Key.Return);
+            KeyBinding keyBind = new KeyBinding(viewModel.DownloadVideoCommand, Key.Return, ModifierKeys.None);
             keyBind.CommandParameter = ((ListViewItem)args.Source).DataContext;
 
             item.InputBindings.Add(keyBind);

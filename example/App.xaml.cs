@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace VDownloader
+{
+    public partial class App : Application
+    {
+    }
+}
