@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using VD.Core;
 using VD.Core.Settings;
 using VD.Core.VideoConversion;
@@ -50,6 +51,37 @@ namespace VDownloader.UI.ViewModel
         {
             if (selected.Count > 0)
                 selected.RemoveAt(selected.Count - 1);
+        }
+    }
+
+    /// <summary>
+    /// A panel that lists Items and keeps the user's selection of them, in the order it was made.
+    /// </summary>
+    public abstract class ListPanelViewModel<T> : PanelViewModel
+    {
+        protected ListPanelViewModel()
+        {
+            Items = new ObservableCollection<T>();
+            SelectedItems = new List<T>();
+        }
+
+        public ObservableCollection<T> Items { get; private set; }
+
+        public List<T> SelectedItems { get; private set; }
+
+        public void NotifySelectedItems()
+        {
+            NotifyPropertyChanged("SelectedItems");
+        }
+
+        public void ExecuteSelectNextCommand(object param)
+        {
+            SelectNext(Items, SelectedItems);
+        }
+
+        public void ExecuteDeselectPreviousCommand(object param)
+        {
+            DeselectPrevious(SelectedItems);
         }
     }
 }

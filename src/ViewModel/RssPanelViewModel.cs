@@ -9,7 +9,7 @@ using VD.Core.Video.Search;
 
 namespace VDownloader.UI.ViewModel
 {
-    public class RssPanelViewModel : PanelViewModel
+    public class RssPanelViewModel : ListPanelViewModel<FeedItemInfo>
     {
         private const int PageSize = 20;
 
@@ -24,8 +24,6 @@ namespace VDownloader.UI.ViewModel
         public RssPanelViewModel()
         {
             Groups = new ObservableCollection<MovieInfo>(ApplicationSettings.LoadFeeds());
-            Items = new ObservableCollection<FeedItemInfo>();
-            SelectedItems = new List<FeedItemInfo>();
             foreach (MovieInfo group in Groups.Where(g => g.Feed != null && !g.Feed.Disabled))
             {
                 try
@@ -65,10 +63,6 @@ namespace VDownloader.UI.ViewModel
                 GetMoreResults();
             }
         }
-
-        public ObservableCollection<FeedItemInfo> Items { get; private set; }
-
-        public List<FeedItemInfo> SelectedItems { get; private set; }
 
         /// <summary>
         /// True while a page is being read.
@@ -110,21 +104,6 @@ namespace VDownloader.UI.ViewModel
         public void ExecuteSaveFeedsCommand(object param)
         {
             ApplicationSettings.SaveFeeds(Groups.ToList());
-        }
-
-        public void NotifySelectedItems()
-        {
-            NotifyPropertyChanged("SelectedItems");
-        }
-
-        public void ExecuteSelectNextCommand(object param)
-        {
-            SelectNext(Items, SelectedItems);
-        }
-
-        public void ExecuteDeselectPreviousCommand(object param)
-        {
-            DeselectPrevious(SelectedItems);
         }
 
         public void ExecuteSelectMainActionCommand(string action)

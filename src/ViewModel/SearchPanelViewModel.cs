@@ -13,7 +13,7 @@ using SearchKind = VD.Core.Video.Search.SearchType;
 
 namespace VDownloader.UI.ViewModel
 {
-    public class SearchPanelViewModel : PanelViewModel
+    public class SearchPanelViewModel : ListPanelViewModel<MovieInfo>
     {
         private bool feedsAvailable;
         private string addFeedPanelCaption;
@@ -21,17 +21,11 @@ namespace VDownloader.UI.ViewModel
 
         public SearchPanelViewModel()
         {
-            Items = new ObservableCollection<MovieInfo>();
-            SelectedItems = new List<MovieInfo>();
             Sites = new ObservableCollection<string>();
             SearchType = SearchKind.Configurable_Websites.ToString();
             FollowModes = new[] { LocExtension.GetString("FeedAutoRefresh"), LocExtension.GetString("FeedAutoDownload") };
             DownloadVideoCommand = new RelayCommand(param => DownloadQueue.Enqueue(((MovieInfo)param).Url, ConversionProfile, "download", ((MovieInfo)param).IsGroup), param => param is MovieInfo);
         }
-
-        public ObservableCollection<MovieInfo> Items { get; private set; }
-
-        public List<MovieInfo> SelectedItems { get; private set; }
 
         /// <summary>
         /// The pages searched so far.
@@ -116,21 +110,6 @@ namespace VDownloader.UI.ViewModel
             }
             CurrentSearchType = type;
             NotifyPropertyChanged("CurrentSearchType");
-        }
-
-        public void NotifySelectedItems()
-        {
-            NotifyPropertyChanged("SelectedItems");
-        }
-
-        public void ExecuteSelectNextCommand(object param)
-        {
-            SelectNext(Items, SelectedItems);
-        }
-
-        public void ExecuteDeselectPreviousCommand(object param)
-        {
-            DeselectPrevious(SelectedItems);
         }
 
         public void ExecuteSelectMainActionCommand(string action)
