@@ -17,7 +17,6 @@ namespace VDownloader.UI.ViewModel
     {
         private bool feedsAvailable;
         private string addFeedPanelCaption;
-        private string followMode;
 
         public SearchPanelViewModel()
         {
@@ -80,14 +79,14 @@ namespace VDownloader.UI.ViewModel
         public string[] FollowModes { get; private set; }
 
         /// <summary>
-        /// Picking a mode follows the selected groups with it.
+        /// Picking a mode follows the selected groups with it; the pick is not kept, so the same
+        /// mode can be picked again for other groups.
         /// </summary>
         public string FollowMode
         {
-            get { return followMode; }
+            get { return null; }
             set
             {
-                followMode = value;
                 if (value != null)
                     Follow(value == FollowModes[1]);
             }
