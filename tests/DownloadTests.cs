@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using VD.Core;
@@ -66,6 +67,20 @@ namespace VDownloader.Tests
             Assert.Equal(Folder, row.FolderPath);
             Assert.Equal(Path.Combine(Folder, "clip.mp4"), row.FilePath);
             Assert.Equal(new object[] { 2500, 1280, 720, "aac", 44100, 128 }, new object[] { row.VideoBitrate, row.Width, row.Height, row.AudioCodec, row.SampleRate, row.AudioBitrate });
+            ProcessStartInfo probe = new ProcessStartInfo("ffprobe", "-v error -select_streams v:0 -show_entries stream=width,height -of csv=p=0 \"" + row.FilePath + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process process = Process.Start(probe))
+                Assert.Equal("1280,720", process.StandardOutput.ReadToEnd().Trim());
+        }
+
+        [Fact]
+        public void ChosenMirrorIsTheOneDownloaded()
+        {
+            Server.Add("a.mp4", new byte[] { 1, 2, 3 }, "video/mp4");
+            Server.Add("b.mp4", new byte[] { 4, 5, 6, 7 }, "video/mp4");
+            string page = Server.Add("page.html", "<html><head><title>Two</title></head><body><a href=\"a.mp4\">a</a><a href=\"b.mp4\">b</a></body></html>", "text/html");
+            DownloadTask task = new DownloadTask(page, ConversionProfileManager.Instance.FindById(ConversionProfileManager.DEFAULT_PROFILE_ID)) { Folder = Folder, Mirror = new ResourceLocation(Server.Url + "b.mp4") };
+            task.Run();
+            Assert.Equal(new byte[] { 4, 5, 6, 7 }, File.ReadAllBytes(Path.Combine(Folder, "Two.mp4")));
         }
 
         [Fact]

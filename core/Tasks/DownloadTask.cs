@@ -21,8 +21,8 @@ namespace VD.Core.Tasks
     }
 
     /// <summary>
-    /// One download: it finds the URL's handler and info, downloads the best suitable mirror, then
-    /// converts and cuts it with ffmpeg when the profile asks for that.
+    /// One download: it finds the URL's handler and info, downloads the chosen or best suitable mirror,
+    /// then converts and cuts it with ffmpeg when the profile doesn't keep the original or asks for a cut.
     /// </summary>
     public class DownloadTask : INotifyPropertyChanged
     {
@@ -56,6 +56,11 @@ namespace VD.Core.Tasks
         public int PriorityIndex { get; set; }
 
         public string Folder { get; set; }
+
+        /// <summary>
+        /// The stream the user chose; when it is null the best suitable mirror is downloaded.
+        /// </summary>
+        public ResourceLocation Mirror { get; set; }
 
         /// <summary>
         /// Named from the video's title and the profile's format when it is left empty.
@@ -124,7 +129,7 @@ namespace VD.Core.Tasks
                 InitialResourceInfo info = downloader.GetInitialResourceInfo(new ResourceLocation(Url), false, false, false, true);
                 Title = info.Title;
                 VideoLength = info.Duration;
-                ResourceLocation mirror = ConversionProfileManager.FindSuitableMirror(info.Mirrors, Profile, false).FirstOrDefault();
+                ResourceLocation mirror = Mirror ?? ConversionProfileManager.FindSuitableMirror(info.Mirrors, Profile, false).FirstOrDefault();
                 if (mirror == null)
                     throw new VDownloaderException("No suitable stream for " + Profile.Name);
                 string downloadFormat = BaseVideoDownloader.GetFileFormat(info.MappedUrl, new[] { mirror });
@@ -132,7 +137,7 @@ namespace VD.Core.Tasks
                 if (string.IsNullOrEmpty(FileName))
                     FileName = Common.Utils.FormatFileName(info.Title) + format;
                 Directory.CreateDirectory(Folder);
-                bool convert = !string.Equals(format, downloadFormat, StringComparison.OrdinalIgnoreCase)
+                bool convert = !Profile.TryOriginal || !string.Equals(format, downloadFormat, StringComparison.OrdinalIgnoreCase)
                     || !string.IsNullOrEmpty(Profile.InitTimeline) || !string.IsNullOrEmpty(Profile.DurationTimeline);
                 string target = convert ? FilePath + ".part" + downloadFormat : FilePath;
                 Download(mirror.URL, target);

@@ -37,7 +37,7 @@ namespace VDownloader.UI.ViewModel
         }
 
         /// <summary>
-        /// Shows the Save-as dialog; on OK the task takes its name, folder and cut.
+        /// Shows the Save-as dialog; on OK the task takes its name, folder, cut and chosen stream.
         /// </summary>
         private static bool AskSaveAs(DownloadTask task)
         {
@@ -47,6 +47,8 @@ namespace VDownloader.UI.ViewModel
             if (window.ShowDialog() != true) return false;
             task.FileName = dialog.FileName;
             task.Folder = dialog.SaveFolder;
+            if (dialog.ManualMirrorSelection && dialog.ManuallySelectedMirror != null)
+                task.Mirror = dialog.ManuallySelectedMirror;
             if (dialog.IsRanged)
             {
                 task.Profile.InitTimeline = dialog.InitTimeline;
