@@ -321,6 +321,7 @@ namespace VDownloader.UI {
         /// selected again on the next start. Listeners are notified after the save.
         /// </summary>
         private void outputProfilesControl_SelectionMade(object sender, EventArgs e) {
+            this.outputProfilesControl.DataContext = this.outputProfilesControl.SelectedItem;
             ((DownloadTabViewModel)this.DataContext).ConversionProfile = ConversionProfileManager.Instance.FromProfileGroup((ProfileGroup)this.outputProfilesControl.SelectedItem);
             ApplicationSettings.Instance.ConversionProfileIdentify = ((ProfileGroup)this.outputProfilesControl.SelectedItem).Identity;
 

@@ -352,6 +352,7 @@ namespace VDownloader.UI
 
         private void outputProfilesControl_SelectionMade(object sender, EventArgs e)
         {
+            outputProfilesControl.DataContext = outputProfilesControl.SelectedItem;
             (DataContext as RssPanelViewModel).ConversionProfile = ConversionProfileManager.Instance.FromProfileGroup((ProfileGroup)outputProfilesControl.SelectedItem);
             
             // The setting is saved and OutputProfileChanged is raised only for a non-null

@@ -328,6 +328,7 @@ namespace VDownloader.UI
 
         private void outputProfilesControl_SelectionMade(object sender, EventArgs e)
         {
+            outputProfilesControl.DataContext = outputProfilesControl.SelectedItem;
             (this.DataContext as SearchPanelViewModel).ConversionProfile = ConversionProfileManager.Instance.FromProfileGroup(outputProfilesControl.SelectedItem as VDownloaderUI.Controls.ProfileGroup);
             // A null selection still clears the view model's profile, but nothing is saved and
             // OutputProfileChanged is not raised.

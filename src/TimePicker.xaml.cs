@@ -54,6 +54,10 @@ namespace VDownloader.UI
         {
             TimePicker userControl = d as TimePicker;
 
+            // A time the boxes already give, as while the user types, leaves their text alone.
+            if (Nullable.Equals(userControl.Value, (TimeSpan?)e.NewValue))
+                return;
+
             if (e.NewValue == null)
             {
                 // Setting Value writes the text boxes and then sets SelectedTime again; WPF

@@ -105,7 +105,7 @@ namespace VDownloader.Tests
         [Fact]
         public void RefreshModesExcludeEachOtherAndSurviveASave()
         {
-            ApplicationSettings.SaveFeeds(new[] { Followed("r", new Feed { Disabled = true }), Followed("d", new Feed()), Followed("x", new Feed { AutoDownload = true }) }.ToList());
+            ApplicationSettings.SaveFeeds(new[] { Followed("r", new Feed { Disabled = true }), Followed("d", new Feed { Disabled = true }), Followed("x", new Feed { AutoDownload = true }) }.ToList());
             RssPanelViewModel panel = new RssPanelViewModel();
             // As the refresh combo sets them.
             panel.Groups[0].Feed.AutoUpdate = true;

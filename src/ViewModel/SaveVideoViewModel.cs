@@ -736,6 +736,7 @@ namespace VDownloader.UI.ViewModel
         {
             this.VideoInfoLoaded = true;
             this._parent = wnd;
+            this.resourceInfo = resourceInfo;
             this._thumbnailImage = thumbnailImage;
             this._mp4Url = this.filterVideoUrlForMp4(videoUrl);
             if (string.IsNullOrEmpty(this._mp4Url) && string.IsNullOrEmpty(fileName))
@@ -767,7 +768,7 @@ namespace VDownloader.UI.ViewModel
             this.VideoInfoLoaded = true;
             // These extensions mark the target as audio. Audio targets get no previews, and
             // ResetFolder sends them to the music folder.
-            if (this.FileName.ToLower().EndsWith(".mp2") || this.FileName.ToLower().EndsWith(".mp3") || this.FileName.ToLower().EndsWith(".acc") || this.FileName.ToLower().EndsWith(".wav"))
+            if (this.FileName.ToLower().EndsWith(".mp2") || this.FileName.ToLower().EndsWith(".mp3") || this.FileName.ToLower().EndsWith(".aac") || this.FileName.ToLower().EndsWith(".wav"))
             {
                 this._isAudio = true;
             }
@@ -836,12 +837,12 @@ namespace VDownloader.UI.ViewModel
         }
 
         /// <summary>
-        /// This returns at once. Thumbnails arrive later on a pool thread, and errors there are not
-        /// observed.
+        /// This returns at once. Thumbnails arrive later on a pool thread; when that work fails, the
+        /// loading indicator is turned off.
         /// </summary>
         public void GetThumbnails(uint startingSecond, uint offset)
         {
-            Task.Factory.StartNew(() => this.UpdateThumbs(startingSecond, offset));
+            Task.Factory.StartNew(() => this.UpdateThumbs(startingSecond, offset)).ContinueWith(t => this.IsLoadingThumbnails = false, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         public void ResetFolder()
@@ -963,7 +964,7 @@ namespace VDownloader.UI.ViewModel
                 {
                     // Audio output prefers the highest-bitrate standalone audio-only MP4. Failing
                     // that, it takes the lowest-quality standalone mirror, since only the audio is
-                    // kept. If neither exists, the returned list holds a single null entry.
+                    // kept. If neither exists, the returned list is empty.
                     if (this.ConversionProfile.Identity.Contains("Audio") || this.ConversionProfile.FileFormat == ".mp3")
                     {
                         resourceLocation2 = list.Where<ResourceLocation>((ResourceLocation m) => {
@@ -999,6 +1000,11 @@ namespace VDownloader.UI.ViewModel
                                 return m.RelatedResource == null;
                             }).OrderBy<ResourceLocation, int>((ResourceLocation m) => m.VideoStreamQuality).FirstOrDefault<ResourceLocation>();
                         }
+                        if (resourceLocation2 == null)
+                        {
+                            return new List<ResourceLocation>();
+                        }
+
                         return new List<ResourceLocation>()
                         {
                             resourceLocation2
@@ -1067,6 +1073,11 @@ namespace VDownloader.UI.ViewModel
                                 return m.RelatedResource == null;
                             }).OrderBy<ResourceLocation, int>((ResourceLocation m) => m.VideoStreamQuality).FirstOrDefault<ResourceLocation>();
                         }
+                        if (resourceLocation2 == null)
+                        {
+                            return new List<ResourceLocation>();
+                        }
+
                         return new List<ResourceLocation>()
                         {
                             resourceLocation2
@@ -1115,6 +1126,11 @@ namespace VDownloader.UI.ViewModel
                                 return m.RelatedResource == null;
                             }).OrderBy<ResourceLocation, int>((ResourceLocation m) => m.VideoStreamQuality).FirstOrDefault<ResourceLocation>();
                         }
+                        if (resourceLocation2 == null)
+                        {
+                            return new List<ResourceLocation>();
+                        }
+
                         return new List<ResourceLocation>()
                         {
                             resourceLocation2
@@ -1587,7 +1603,7 @@ namespace VDownloader.UI.ViewModel
             base.NotifyPropertyChanged("NewLength");
             base.NotifyPropertyChanged("NewLengthLabel");
             base.NotifyPropertyChanged("ShowDuration");
-            if (this.FileName.ToLower().EndsWith(".mp2") || this.FileName.ToLower().EndsWith(".mp3") || this.FileName.ToLower().EndsWith(".acc") || this.FileName.ToLower().EndsWith(".wav"))
+            if (this.FileName.ToLower().EndsWith(".mp2") || this.FileName.ToLower().EndsWith(".mp3") || this.FileName.ToLower().EndsWith(".aac") || this.FileName.ToLower().EndsWith(".wav"))
             {
                 this._isAudio = true;
             }
