@@ -398,14 +398,14 @@ namespace VDownloader.UI.ViewModel
         {
             get
             {
-                double num = this.UpperValue - this.LowValue;
-                if ((int)num == this.Duration)
+                double selectedLength = this.UpperValue - this.LowValue;
+                if ((int)selectedLength == this.Duration)
                 {
                     return string.Empty;
                 }
 
                 SecondsToTimeConverter secondsToTimeConverter = new SecondsToTimeConverter();
-                return secondsToTimeConverter.ConvertRunTime(num);
+                return secondsToTimeConverter.ConvertRunTime(selectedLength);
             }
         }
 
@@ -531,13 +531,13 @@ namespace VDownloader.UI.ViewModel
             get
             {
                 SecondsToTimeConverter secondsToTimeConverter = new SecondsToTimeConverter();
-                string str = string.Concat(secondsToTimeConverter.ConvertRunTime(this.LowValue), " - ", secondsToTimeConverter.ConvertRunTime(this.UpperValue));
+                string timeline = string.Concat(secondsToTimeConverter.ConvertRunTime(this.LowValue), " - ", secondsToTimeConverter.ConvertRunTime(this.UpperValue));
                 if (this.LowValue == 0 && this.UpperValue == this._videoLength)
                 {
-                    str = string.Concat(str, " (", LocExtension.GetString("CompleteVideo"), ")");
+                    timeline = string.Concat(timeline, " (", LocExtension.GetString("CompleteVideo"), ")");
                 }
 
-                return str;
+                return timeline;
             }
         }
 
@@ -781,8 +781,8 @@ namespace VDownloader.UI.ViewModel
             {
                 // This asks for one preview per second, up to 30 seconds. For example, a 45 second
                 // video asks for 30.
-                uint num = (uint)(duration <= 30 ? duration : 30);
-                this.GetThumbnails(0, num);
+                uint thumbnailCount = (uint)(duration <= 30 ? duration : 30);
+                this.GetThumbnails(0, thumbnailCount);
             }
         }
 
@@ -921,36 +921,36 @@ namespace VDownloader.UI.ViewModel
             }
 
             List<ResourceLocation> resourceLocations = null;
-            ResourceLocation resourceLocation = this.resourceInfo.Mirrors.FirstOrDefault<ResourceLocation>((ResourceLocation m) => m.AudioOnly);
-            ResourceLocation resourceLocation1 = this.resourceInfo.Mirrors.FirstOrDefault<ResourceLocation>((ResourceLocation m) => !m.AudioOnly);
-            List<ResourceLocation> list = new List<ResourceLocation>(this.resourceInfo.Mirrors);
-            if (resourceLocation != null && resourceLocation1 != null)
+            ResourceLocation audioOnlyMirror = this.resourceInfo.Mirrors.FirstOrDefault<ResourceLocation>((ResourceLocation m) => m.AudioOnly);
+            ResourceLocation videoMirror = this.resourceInfo.Mirrors.FirstOrDefault<ResourceLocation>((ResourceLocation m) => !m.AudioOnly);
+            List<ResourceLocation> candidates = new List<ResourceLocation>(this.resourceInfo.Mirrors);
+            if (audioOnlyMirror != null && videoMirror != null)
             {
-                list = this.resourceInfo.Mirrors.Where<ResourceLocation>((ResourceLocation m) => !m.AudioOnly).ToList<ResourceLocation>();
+                candidates = this.resourceInfo.Mirrors.Where<ResourceLocation>((ResourceLocation m) => !m.AudioOnly).ToList<ResourceLocation>();
             }
 
-            if (list.Count == 0)
+            if (candidates.Count == 0)
             {
-                list = this.resourceInfo.Mirrors.Where<ResourceLocation>((ResourceLocation m) => !m.AudioOnly).ToList<ResourceLocation>();
+                candidates = this.resourceInfo.Mirrors.Where<ResourceLocation>((ResourceLocation m) => !m.AudioOnly).ToList<ResourceLocation>();
             }
 
             // A profile whose identity mentions audio takes the highest-bitrate audio-only mirror
             // whenever one exists. This case is checked before any quality or stream type filter.
-            if (this.ConversionProfile.Identity.ToLower().Contains("audio") && resourceLocation != null)
+            if (this.ConversionProfile.Identity.ToLower().Contains("audio") && audioOnlyMirror != null)
             {
-                List<ResourceLocation> list1 = this.resourceInfo.Mirrors.Where<ResourceLocation>((ResourceLocation m) => m.AudioOnly).OrderByDescending<ResourceLocation, int>((ResourceLocation m) => m.Bitrate).ToList<ResourceLocation>();
-                if (list1 != null && list1.Count > 0)
+                List<ResourceLocation> audioMirrors = this.resourceInfo.Mirrors.Where<ResourceLocation>((ResourceLocation m) => m.AudioOnly).OrderByDescending<ResourceLocation, int>((ResourceLocation m) => m.Bitrate).ToList<ResourceLocation>();
+                if (audioMirrors != null && audioMirrors.Count > 0)
                 {
                     return new List<ResourceLocation>()
                     {
-                        list1[0]
+                        audioMirrors[0]
                     };
                 }
             }
 
             // This default pick, the highest-quality mirror with a URL, is used only for the audio
             // cases below; for video, the ranked lists built later take over.
-            ResourceLocation resourceLocation2 = list.Where<ResourceLocation>((ResourceLocation m) => {
+            ResourceLocation suitableMirror = candidates.Where<ResourceLocation>((ResourceLocation m) => {
                 if (m == null)
                 {
                     return false;
@@ -967,7 +967,7 @@ namespace VDownloader.UI.ViewModel
                     // kept. If neither exists, the returned list is empty.
                     if (this.ConversionProfile.Identity.Contains("Audio") || this.ConversionProfile.FileFormat == ".mp3")
                     {
-                        resourceLocation2 = list.Where<ResourceLocation>((ResourceLocation m) => {
+                        suitableMirror = candidates.Where<ResourceLocation>((ResourceLocation m) => {
                             if (m == null)
                             {
                                 return false;
@@ -986,9 +986,9 @@ namespace VDownloader.UI.ViewModel
                             }
                             return m.RawStreamType.ToLower() == "mp4";
                         }).OrderByDescending<ResourceLocation, int>((ResourceLocation m) => m.Bitrate).FirstOrDefault<ResourceLocation>();
-                        if (resourceLocation2 == null)
+                        if (suitableMirror == null)
                         {
-                            resourceLocation2 = list.Where<ResourceLocation>((ResourceLocation m) => {
+                            suitableMirror = candidates.Where<ResourceLocation>((ResourceLocation m) => {
                                 if (m == null)
                                 {
                                     return false;
@@ -1000,14 +1000,14 @@ namespace VDownloader.UI.ViewModel
                                 return m.RelatedResource == null;
                             }).OrderBy<ResourceLocation, int>((ResourceLocation m) => m.VideoStreamQuality).FirstOrDefault<ResourceLocation>();
                         }
-                        if (resourceLocation2 == null)
+                        if (suitableMirror == null)
                         {
                             return new List<ResourceLocation>();
                         }
 
                         return new List<ResourceLocation>()
                         {
-                            resourceLocation2
+                            suitableMirror
                         };
                     }
                     // With TryOriginal and a preferred stream type, only mirrors of that type
@@ -1016,7 +1016,7 @@ namespace VDownloader.UI.ViewModel
                     if (!string.IsNullOrEmpty(this.ConversionProfile.InitTimeline))
                     {
                         resourceLocations = (
-                            from m in list
+                            from m in candidates
                             where (m == null ? false : m.VideoStreamQuality < nextQualityLevel) && m.StreamType == this.ConversionProfile.PreferedStreamType && !string.IsNullOrEmpty(m.URL)
                             orderby m.VideoStreamQuality descending
                             select m).ToList<ResourceLocation>();
@@ -1024,7 +1024,7 @@ namespace VDownloader.UI.ViewModel
                     else
                     {
                         resourceLocations = (
-                            from m in list
+                            from m in candidates
                             where (m == null ? false : m.VideoStreamQuality < nextQualityLevel) && m.StreamType == this.ConversionProfile.PreferedStreamType && !string.IsNullOrEmpty(m.URL)
                             orderby m.VideoStreamQuality descending
                             select m).ToList<ResourceLocation>();
@@ -1040,7 +1040,7 @@ namespace VDownloader.UI.ViewModel
                 {
                     if (this.ConversionProfile.Identity.Contains("Audio") || this.ConversionProfile.FileFormat == ".mp3")
                     {
-                        resourceLocation2 = list.Where<ResourceLocation>((ResourceLocation m) => {
+                        suitableMirror = candidates.Where<ResourceLocation>((ResourceLocation m) => {
                             if (m == null)
                             {
                                 return false;
@@ -1059,9 +1059,9 @@ namespace VDownloader.UI.ViewModel
                             }
                             return m.RawStreamType.ToLower() == "mp4";
                         }).OrderByDescending<ResourceLocation, int>((ResourceLocation m) => m.Bitrate).FirstOrDefault<ResourceLocation>();
-                        if (resourceLocation2 == null)
+                        if (suitableMirror == null)
                         {
-                            resourceLocation2 = list.Where<ResourceLocation>((ResourceLocation m) => {
+                            suitableMirror = candidates.Where<ResourceLocation>((ResourceLocation m) => {
                                 if (m == null)
                                 {
                                     return false;
@@ -1073,18 +1073,18 @@ namespace VDownloader.UI.ViewModel
                                 return m.RelatedResource == null;
                             }).OrderBy<ResourceLocation, int>((ResourceLocation m) => m.VideoStreamQuality).FirstOrDefault<ResourceLocation>();
                         }
-                        if (resourceLocation2 == null)
+                        if (suitableMirror == null)
                         {
                             return new List<ResourceLocation>();
                         }
 
                         return new List<ResourceLocation>()
                         {
-                            resourceLocation2
+                            suitableMirror
                         };
                     }
                     resourceLocations = (
-                        from m in list
+                        from m in candidates
                         where (m == null ? false : m.VideoStreamQuality <= Utils.NextQualityLevel(qualityIndex)) && !string.IsNullOrEmpty(m.URL)
                         orderby m.VideoStreamQuality descending
                         select m).ToList<ResourceLocation>();
@@ -1093,7 +1093,7 @@ namespace VDownloader.UI.ViewModel
                 {
                     if (this.ConversionProfile.Identity.Contains("Audio") || this.ConversionProfile.FileFormat == ".mp3")
                     {
-                        resourceLocation2 = list.Where<ResourceLocation>((ResourceLocation m) => {
+                        suitableMirror = candidates.Where<ResourceLocation>((ResourceLocation m) => {
                             if (m == null)
                             {
                                 return false;
@@ -1112,9 +1112,9 @@ namespace VDownloader.UI.ViewModel
                             }
                             return m.RawStreamType.ToLower() == "mp4";
                         }).OrderByDescending<ResourceLocation, int>((ResourceLocation m) => m.Bitrate).FirstOrDefault<ResourceLocation>();
-                        if (resourceLocation2 == null)
+                        if (suitableMirror == null)
                         {
-                            resourceLocation2 = list.Where<ResourceLocation>((ResourceLocation m) => {
+                            suitableMirror = candidates.Where<ResourceLocation>((ResourceLocation m) => {
                                 if (m == null)
                                 {
                                     return false;
@@ -1126,18 +1126,18 @@ namespace VDownloader.UI.ViewModel
                                 return m.RelatedResource == null;
                             }).OrderBy<ResourceLocation, int>((ResourceLocation m) => m.VideoStreamQuality).FirstOrDefault<ResourceLocation>();
                         }
-                        if (resourceLocation2 == null)
+                        if (suitableMirror == null)
                         {
                             return new List<ResourceLocation>();
                         }
 
                         return new List<ResourceLocation>()
                         {
-                            resourceLocation2
+                            suitableMirror
                         };
                     }
                     resourceLocations = (
-                        from m in list
+                        from m in candidates
                         where (m == null ? false : m.VideoStreamQuality <= Utils.NextQualityLevel(qualityIndex)) && !string.IsNullOrEmpty(m.URL)
                         orderby m.VideoStreamQuality descending
                         select m).ToList<ResourceLocation>();
@@ -1149,9 +1149,9 @@ namespace VDownloader.UI.ViewModel
                 return new List<ResourceLocation>(resourceLocations);
             }
             // The result is a new list, so callers never hold resourceInfo's own collection.
-            List<ResourceLocation> resourceLocations1 = new List<ResourceLocation>();
-            Utils.Add<ResourceLocation>(resourceLocations1, resourceLocations);
-            return resourceLocations1;
+            List<ResourceLocation> result = new List<ResourceLocation>();
+            Utils.Add<ResourceLocation>(result, resourceLocations);
+            return result;
         }
 
         /// <summary>
@@ -1167,107 +1167,107 @@ namespace VDownloader.UI.ViewModel
                 return string.Empty;
             }
 
-            string str = string.Empty;
-            string str1 = (this._conversionProfile.FeedFileNameFormat != null ? this._conversionProfile.FeedFileNameFormat.Trim() : ApplicationSettings.Instance.OutputFileFormat.Trim());
-            if (!string.IsNullOrWhiteSpace(str1))
+            string fileName = string.Empty;
+            string fileNameFormat = (this._conversionProfile.FeedFileNameFormat != null ? this._conversionProfile.FeedFileNameFormat.Trim() : ApplicationSettings.Instance.OutputFileFormat.Trim());
+            if (!string.IsNullOrWhiteSpace(fileNameFormat))
             {
-                str = str1;
-                if (str.Contains("title"))
+                fileName = fileNameFormat;
+                if (fileName.Contains("title"))
                 {
-                    str = str.Replace("%title", this.resourceInfo.Title);
+                    fileName = fileName.Replace("%title", this.resourceInfo.Title);
                 }
 
-                if (str.Contains("brand"))
+                if (fileName.Contains("brand"))
                 {
-                    str = str.Replace("%brand", "VDownloader");
+                    fileName = fileName.Replace("%brand", "VDownloader");
                 }
 
                 // A duration "01:02:03" becomes "01h02m03s" and "00:04:05" becomes "04m05s". A
                 // two-part "04:05" becomes "04m05s". Fewer than two parts would index past the
                 // array.
-                if (str.Contains("length") && this.resourceInfo.Duration != null)
+                if (fileName.Contains("length") && this.resourceInfo.Duration != null)
                 {
-                    string[] strArrays = this.resourceInfo.Duration.Split(new char[] { Convert.ToChar(":") });
-                    string empty = string.Empty;
-                    empty = (strArrays.Length != 3 ? string.Concat(strArrays[0], "m", strArrays[1], "s") : string.Concat(strArrays[0], "h", strArrays[1], "m", strArrays[2], "s"));
-                    empty = empty.Replace("00h", string.Empty);
-                    str = str.Replace("%length", empty);
+                    string[] durationParts = this.resourceInfo.Duration.Split(new char[] { Convert.ToChar(":") });
+                    string length = string.Empty;
+                    length = (durationParts.Length != 3 ? string.Concat(durationParts[0], "m", durationParts[1], "s") : string.Concat(durationParts[0], "h", durationParts[1], "m", durationParts[2], "s"));
+                    length = length.Replace("00h", string.Empty);
+                    fileName = fileName.Replace("%length", length);
                 }
 
-                if (str.Contains("download-date"))
+                if (fileName.Contains("download-date"))
                 {
-                    str = str.Replace("%download-date", DateTime.Now.ToString("yyyy-MM-dd"));
+                    fileName = fileName.Replace("%download-date", DateTime.Now.ToString("yyyy-MM-dd"));
                 }
 
                 // Time parts use the same h/m/s shape as length. At 00:15:30 the leading "00h" is
                 // dropped, giving "15m30s".
-                if (str.Contains("%download-time"))
+                if (fileName.Contains("%download-time"))
                 {
-                    string[] strArrays1 = DateTime.Now.ToString("HH:mm:ss").Split(new char[] { Convert.ToChar(":") });
-                    string empty1 = string.Empty;
-                    empty1 = (strArrays1.Length != 3 ? string.Concat(strArrays1[0], "m", strArrays1[1], "s") : string.Concat(strArrays1[0], "h", strArrays1[1], "m", strArrays1[2], "s"));
-                    empty1 = empty1.Replace("00h", string.Empty);
-                    str = str.Replace("%download-time", empty1);
+                    string[] downloadTimeParts = DateTime.Now.ToString("HH:mm:ss").Split(new char[] { Convert.ToChar(":") });
+                    string downloadTime = string.Empty;
+                    downloadTime = (downloadTimeParts.Length != 3 ? string.Concat(downloadTimeParts[0], "m", downloadTimeParts[1], "s") : string.Concat(downloadTimeParts[0], "h", downloadTimeParts[1], "m", downloadTimeParts[2], "s"));
+                    downloadTime = downloadTime.Replace("00h", string.Empty);
+                    fileName = fileName.Replace("%download-time", downloadTime);
                 }
 
-                if (str.Contains("upload-date"))
+                if (fileName.Contains("upload-date"))
                 {
                     // When no upload date is known, the current local date or time is used
                     // instead.
-                    str = str.Replace("%upload-date", this.resourceInfo.UploadDate.HasValue ? this.resourceInfo.UploadDate.Value.ToString("yyyy-MM-dd") : DateTime.Now.ToString("yyyy-MM-dd"));
+                    fileName = fileName.Replace("%upload-date", this.resourceInfo.UploadDate.HasValue ? this.resourceInfo.UploadDate.Value.ToString("yyyy-MM-dd") : DateTime.Now.ToString("yyyy-MM-dd"));
                 }
 
-                if (str.Contains("upload-time"))
+                if (fileName.Contains("upload-time"))
                 {
-                    string[] strArrays2 = (this.resourceInfo.UploadDate.HasValue ? this.resourceInfo.UploadDate.Value.ToString("HH:mm:ss").Split(new char[] { Convert.ToChar(":") }) : DateTime.Now.ToString("HH:mm:ss").Split(new char[] { Convert.ToChar(":") }));
-                    string str2 = string.Empty;
-                    str2 = (strArrays2.Length != 3 ? string.Concat(strArrays2[0], "m", strArrays2[1], "s") : string.Concat(strArrays2[0], "h", strArrays2[1], "m", strArrays2[2], "s"));
-                    str2 = str2.Replace("00h", string.Empty);
-                    str = str.Replace("%upload-time", str2);
+                    string[] uploadTimeParts = (this.resourceInfo.UploadDate.HasValue ? this.resourceInfo.UploadDate.Value.ToString("HH:mm:ss").Split(new char[] { Convert.ToChar(":") }) : DateTime.Now.ToString("HH:mm:ss").Split(new char[] { Convert.ToChar(":") }));
+                    string uploadTime = string.Empty;
+                    uploadTime = (uploadTimeParts.Length != 3 ? string.Concat(uploadTimeParts[0], "m", uploadTimeParts[1], "s") : string.Concat(uploadTimeParts[0], "h", uploadTimeParts[1], "m", uploadTimeParts[2], "s"));
+                    uploadTime = uploadTime.Replace("00h", string.Empty);
+                    fileName = fileName.Replace("%upload-time", uploadTime);
                 }
 
-                if (str.Contains("source"))
+                if (fileName.Contains("source"))
                 {
-                    str = str.Replace("%source", handler.Name);
+                    fileName = fileName.Replace("%source", handler.Name);
                 }
 
-                if (str.Contains("cat"))
+                if (fileName.Contains("cat"))
                 {
-                    str = str.Replace("%cat", "unknown");
+                    fileName = fileName.Replace("%cat", "unknown");
                 }
 
-                if (str.Contains("format"))
+                if (fileName.Contains("format"))
                 {
-                    str = str.Replace("%format", this._conversionProfile.FileFormat);
+                    fileName = fileName.Replace("%format", this._conversionProfile.FileFormat);
                 }
 
                 // "%res" becomes, for example, "720p" when Height is 720. With no height it is
                 // removed.
-                if (str.Contains("res"))
+                if (fileName.Contains("res"))
                 {
-                    string str3 = string.Empty;
+                    string resolution = string.Empty;
                     if (this._conversionProfile.Height > 0)
                     {
-                        str3 = string.Concat(this._conversionProfile.Height, "p");
+                        resolution = string.Concat(this._conversionProfile.Height, "p");
                     }
 
-                    str = str.Replace("%res", str3);
+                    fileName = fileName.Replace("%res", resolution);
                 }
 
-                if (str.Contains("size"))
+                if (fileName.Contains("size"))
                 {
-                    str = str.Replace("%size", string.Empty);
+                    fileName = fileName.Replace("%size", string.Empty);
                 }
 
-                str = str.Replace("%", string.Empty);
-                str = Utils.FormatFileName(str);
+                fileName = fileName.Replace("%", string.Empty);
+                fileName = Utils.FormatFileName(fileName);
             }
 
             // An empty or blank result, whether from no template or from a template that reduced
             // to nothing, falls back to the title followed by " [VDownloader]".
-            if (string.IsNullOrWhiteSpace(str))
+            if (string.IsNullOrWhiteSpace(fileName))
             {
-                str = Utils.FormatFileName(string.Format("{0} [VDownloader]", this.resourceInfo.Title));
+                fileName = Utils.FormatFileName(string.Format("{0} [VDownloader]", this.resourceInfo.Title));
             }
 
             List<ResourceLocation> resourceLocations = ConversionProfileManager.FindSuitableMirror(this.resourceInfo.Mirrors, this._conversionProfile, false);
@@ -1280,7 +1280,7 @@ namespace VDownloader.UI.ViewModel
                 fileFormat = (!this._conversionProfile.FileFormat.StartsWith(".") ? string.Concat(".", this._conversionProfile.FileFormat) : this._conversionProfile.FileFormat);
             }
 
-            return string.Concat(str, fileFormat);
+            return string.Concat(fileName, fileFormat);
         }
 
         /// <summary>
@@ -1288,9 +1288,9 @@ namespace VDownloader.UI.ViewModel
         /// above a boundary. For example, 1572864 gives "1.5 MB", while exactly 1048576 gives "1024
         /// KB". Commas are turned into dots so cultures with a decimal comma show the same text.
         /// </summary>
-        private string GetFileSizeFormatted(long lValue)
+        private string GetFileSizeFormatted(long size)
         {
-            return (lValue > (long)1073741824 ? string.Format("{0} GB", ((double)lValue / 1073741824).ToString("0.##")) : (lValue > (long)1048576 ? string.Format("{0} MB", ((double)lValue / 1048576).ToString("0.##")) : (lValue > 1024 ? string.Format("{0} KB", ((double)lValue / 1024).ToString("0.##")) : string.Format("{0} B", ((double)lValue).ToString("0.##"))))).Replace(",", ".");
+            return (size > (long)1073741824 ? string.Format("{0} GB", ((double)size / 1073741824).ToString("0.##")) : (size > (long)1048576 ? string.Format("{0} MB", ((double)size / 1048576).ToString("0.##")) : (size > 1024 ? string.Format("{0} KB", ((double)size / 1024).ToString("0.##")) : string.Format("{0} B", ((double)size).ToString("0.##"))))).Replace(",", ".");
         }
 
         /// <summary>
@@ -1300,13 +1300,13 @@ namespace VDownloader.UI.ViewModel
         private void UpdateThumbs(uint startingSecond, uint offset)
         {
             FFmpegUtility.VideoStreamInfo videoStreamInfo;
-            string str = string.Empty;
+            string tempFilesPattern = string.Empty;
             // Without an http preview source, frames are taken from the file already at
             // SaveFolder\FileName. If no such file exists, the previews stay hidden.
             if (string.IsNullOrEmpty(this._mp4Url) || !this._mp4Url.ToLower().StartsWith("http"))
             {
-                string str1 = string.Concat(this.SaveFolder, "\\", this.FileName);
-                if (!File.Exists(str1))
+                string localFile = string.Concat(this.SaveFolder, "\\", this.FileName);
+                if (!File.Exists(localFile))
                 {
                     this.WindowHeight = 410;
                     this.CutLayout = SaveAsLayout.Working;
@@ -1321,10 +1321,10 @@ namespace VDownloader.UI.ViewModel
                     this.ShowThumbnails = false;
                     this.WindowHeight = 410;
                 });
-                FFmpegUtility fFmpegUtility = new FFmpegUtility();
-                // Frames are scaled to 280 by 170. The temp pattern returned in str is recorded in
-                // TempFilesPatterns after the previews are shown.
-                string[] thumbnailBitmaps = fFmpegUtility.GetThumbnailBitmaps(str1, new System.Windows.Size(280, 170), out videoStreamInfo, out str, true);
+                FFmpegUtility ffmpegUtility = new FFmpegUtility();
+                // Frames are scaled to 280 by 170. The temp pattern returned in tempFilesPattern is
+                // recorded in TempFilesPatterns after the previews are shown.
+                string[] thumbnailBitmaps = ffmpegUtility.GetThumbnailBitmaps(localFile, new System.Windows.Size(280, 170), out videoStreamInfo, out tempFilesPattern, true);
                 if (thumbnailBitmaps.Length == 0)
                 {
                     this.WindowHeight = 410;
@@ -1352,13 +1352,13 @@ namespace VDownloader.UI.ViewModel
                 });
                 for (int i = 0; i < thumbnailBitmaps.Length; i++)
                 {
-                    string str2 = thumbnailBitmaps[i];
+                    string thumbnailBitmap = thumbnailBitmaps[i];
                     // Each preview's Second is startingSecond plus its index. For example, a start
                     // of 10 gives 10, 11, 12 and so on. The sum is computed in long before
                     // narrowing.
                     VideoThumbnail videoThumbnail = new VideoThumbnail()
                     {
-                        ImageSource = str2,
+                        ImageSource = thumbnailBitmap,
                         Second = (int)((long)startingSecond + (long)i)
                     };
                     this._parent.Dispatcher.Invoke(() => {
@@ -1378,7 +1378,7 @@ namespace VDownloader.UI.ViewModel
                         this.WindowHeight = 535;
                     }
                 });
-                this.TempFilesPatterns.Add(str);
+                this.TempFilesPatterns.Add(tempFilesPattern);
             }
             else
             {
@@ -1388,15 +1388,15 @@ namespace VDownloader.UI.ViewModel
                     this.ShowThumbnails = false;
                     this.WindowHeight = 410;
                 });
-                MP4Parser mP4Parser = new MP4Parser();
+                MP4Parser mp4Parser = new MP4Parser();
                 // The parsed MP4 header is cached, so later calls for other ranges reuse it
                 // instead of parsing the remote file again.
                 if (this._mp4File == null)
                 {
-                    this._mp4File = mP4Parser.GetMp4File(this._mp4Url);
+                    this._mp4File = mp4Parser.GetMp4File(this._mp4Url);
                 }
 
-                string[] remoteThumbnails = mP4Parser.GetRemoteThumbnails(this._mp4Url, startingSecond, offset, this._mp4File, out str);
+                string[] remoteThumbnails = mp4Parser.GetRemoteThumbnails(this._mp4Url, startingSecond, offset, this._mp4File, out tempFilesPattern);
                 if (remoteThumbnails == null || remoteThumbnails.Length == 0)
                 {
                     this.WindowHeight = 410;
@@ -1413,15 +1413,15 @@ namespace VDownloader.UI.ViewModel
 
                 for (int j = 0; j < remoteThumbnails.Length; j++)
                 {
-                    string str3 = remoteThumbnails[j];
-                    VideoThumbnail videoThumbnail1 = new VideoThumbnail()
+                    string remoteThumbnail = remoteThumbnails[j];
+                    VideoThumbnail videoThumbnail = new VideoThumbnail()
                     {
-                        ImageSource = str3,
+                        ImageSource = remoteThumbnail,
                         Second = (int)((long)startingSecond + (long)j)
                     };
                     this._parent.Dispatcher.Invoke(() => {
-                        this.BufferedThumbnails.Add(videoThumbnail1);
-                        this.Previews.Add(videoThumbnail1);
+                        this.BufferedThumbnails.Add(videoThumbnail);
+                        this.Previews.Add(videoThumbnail);
                     });
                 }
 
@@ -1434,7 +1434,7 @@ namespace VDownloader.UI.ViewModel
                         this.WindowHeight = 535;
                     }
                 });
-                this.TempFilesPatterns.Add(str);
+                this.TempFilesPatterns.Add(tempFilesPattern);
             }
         }
 
@@ -1468,7 +1468,7 @@ namespace VDownloader.UI.ViewModel
             {
                 this.resourceInfo = baseVideoDownloader.GetInitialResourceInfo(resourceLocation, false, false, false, true);
             }
-            catch (Exception exception1)
+            catch (Exception exception)
             {
                 if (handlerByURL.Name != "ESPN")
                 {
@@ -1476,7 +1476,7 @@ namespace VDownloader.UI.ViewModel
                     if (this.resourceInfo == null || this.resourceInfo.Mirrors == null || this.resourceInfo.Mirrors.Count == 0)
                     {
                         this.isFinalError = true;
-                        this.customError = exception1.Message;
+                        this.customError = exception.Message;
                     }
                 }
                 else
@@ -1484,11 +1484,11 @@ namespace VDownloader.UI.ViewModel
                     // For this one handler, the id after "clip?id=" (up to the next "&") is moved
                     // into a different page URL and fetched once more. If no id is found,
                     // resourceInfo stays as it was.
-                    string str = TextUtil.JustAfter(this._url, "clip?id=", "&");
-                    if (!string.IsNullOrEmpty(str))
+                    string clipId = TextUtil.JustAfter(this._url, "clip?id=", "&");
+                    if (!string.IsNullOrEmpty(clipId))
                     {
-                        string str1 = string.Format("http://www.espn.com.ar/videohub/video/clipDeportes?id={0}", str);
-                        resourceLocation.URL = str1;
+                        string clipUrl = string.Format("http://www.espn.com.ar/videohub/video/clipDeportes?id={0}", clipId);
+                        resourceLocation.URL = clipUrl;
                         this.resourceInfo = baseVideoDownloader.GetInitialResourceInfo(resourceLocation, false, false, false, false);
                     }
                 }
@@ -1548,13 +1548,13 @@ namespace VDownloader.UI.ViewModel
                 }
 
                 long remoteFileSize = BaseVideoDownloader.GetRemoteFileSize(mirror.URL);
-                long num = (long)0;
+                long relatedFileSize = (long)0;
                 if (remoteFileSize > 0 && mirror.RelatedResource != null)
                 {
-                    num = BaseVideoDownloader.GetRemoteFileSize(mirror.RelatedResource.URL);
+                    relatedFileSize = BaseVideoDownloader.GetRemoteFileSize(mirror.RelatedResource.URL);
                 }
 
-                remoteFileSize = remoteFileSize + num;
+                remoteFileSize = remoteFileSize + relatedFileSize;
                 if (remoteFileSize <= 0)
                 {
                     continue;
@@ -1566,14 +1566,14 @@ namespace VDownloader.UI.ViewModel
             // The lowest quality standalone video mirror becomes the source for remote preview
             // thumbnails. Mirrors with a related resource, F4M, RTMP and audio-only mirrors are
             // excluded.
-            ResourceLocation resourceLocation = (
+            ResourceLocation previewMirror = (
                 from mirror in this.resourceInfo.Mirrors
                 where mirror.RelatedResource == null && !(mirror is F4MResourceLocation) && !(mirror is RtmpResourceLocation) && !mirror.AudioOnly
                 orderby mirror.VideoStreamQuality
                 select mirror).FirstOrDefault<ResourceLocation>();
-            if (resourceLocation != null)
+            if (previewMirror != null)
             {
-                this._mp4Url = this.filterVideoUrlForMp4(resourceLocation.URL);
+                this._mp4Url = this.filterVideoUrlForMp4(previewMirror.URL);
             }
 
             // With neither a remote preview source nor a file name, there is nothing to read
@@ -1616,8 +1616,8 @@ namespace VDownloader.UI.ViewModel
             {
                 // Previews cover at most the first 30 seconds, one per second. For example, a 12
                 // second video asks for 12 thumbnails and a 300 second video asks for 30.
-                uint num1 = (uint)(this.resourceInfo.DurationInSeconds <= 30 ? this.resourceInfo.DurationInSeconds : 30);
-                this.GetThumbnails(0, num1);
+                uint thumbnailCount = (uint)(this.resourceInfo.DurationInSeconds <= 30 ? this.resourceInfo.DurationInSeconds : 30);
+                this.GetThumbnails(0, thumbnailCount);
             }
             // This is set only after the cut range and file name are in place, because it raises
             // IsInputValidated and recomputes FileSize from the loaded mirrors.
