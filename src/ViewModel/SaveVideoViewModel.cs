@@ -720,10 +720,10 @@ namespace VDownloader.UI.ViewModel
             this._url = url;
             this.SaveFolder = ApplicationSettings.Instance.DefaultDirectory;
             this.BufferedThumbnails = new List<VideoThumbnail>();
-            this.ConfirmDialogCommand = new RelayCommand(new Action<object>(this.ConfirmDialog), (object param) => true);
+            this.ConfirmDialogCommand = new RelayCommand(this.ConfirmDialog, param => true);
             BackgroundWorker backgroundWorker = new BackgroundWorker();
-            backgroundWorker.DoWork += new DoWorkEventHandler(this.VideoInfoLoader_DoWork);
-            backgroundWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.VideoInfoLoader_RunWorkerCompleted);
+            backgroundWorker.DoWork += this.VideoInfoLoader_DoWork;
+            backgroundWorker.RunWorkerCompleted += this.VideoInfoLoader_RunWorkerCompleted;
             backgroundWorker.RunWorkerAsync();
         }
 
@@ -745,7 +745,7 @@ namespace VDownloader.UI.ViewModel
             }
 
             this.BufferedThumbnails = new List<VideoThumbnail>();
-            this.ConfirmDialogCommand = new RelayCommand(new Action<object>(this.ConfirmDialog), (object param) => true);
+            this.ConfirmDialogCommand = new RelayCommand(this.ConfirmDialog, param => true);
             this.VideoTitle = videoTitle;
             this.Thumbnail = thumbnail;
             this._videoLength = duration;
@@ -921,24 +921,24 @@ namespace VDownloader.UI.ViewModel
             }
 
             List<ResourceLocation> resourceLocations = null;
-            ResourceLocation audioOnlyMirror = this.resourceInfo.Mirrors.FirstOrDefault<ResourceLocation>((ResourceLocation m) => m.AudioOnly);
-            ResourceLocation videoMirror = this.resourceInfo.Mirrors.FirstOrDefault<ResourceLocation>((ResourceLocation m) => !m.AudioOnly);
+            ResourceLocation audioOnlyMirror = this.resourceInfo.Mirrors.FirstOrDefault(m => m.AudioOnly);
+            ResourceLocation videoMirror = this.resourceInfo.Mirrors.FirstOrDefault(m => !m.AudioOnly);
             List<ResourceLocation> candidates = new List<ResourceLocation>(this.resourceInfo.Mirrors);
             if (audioOnlyMirror != null && videoMirror != null)
             {
-                candidates = this.resourceInfo.Mirrors.Where<ResourceLocation>((ResourceLocation m) => !m.AudioOnly).ToList<ResourceLocation>();
+                candidates = this.resourceInfo.Mirrors.Where(m => !m.AudioOnly).ToList();
             }
 
             if (candidates.Count == 0)
             {
-                candidates = this.resourceInfo.Mirrors.Where<ResourceLocation>((ResourceLocation m) => !m.AudioOnly).ToList<ResourceLocation>();
+                candidates = this.resourceInfo.Mirrors.Where(m => !m.AudioOnly).ToList();
             }
 
             // A profile whose identity mentions audio takes the highest-bitrate audio-only mirror
             // whenever one exists. This case is checked before any quality or stream type filter.
             if (this.ConversionProfile.Identity.ToLower().Contains("audio") && audioOnlyMirror != null)
             {
-                List<ResourceLocation> audioMirrors = this.resourceInfo.Mirrors.Where<ResourceLocation>((ResourceLocation m) => m.AudioOnly).OrderByDescending<ResourceLocation, int>((ResourceLocation m) => m.Bitrate).ToList<ResourceLocation>();
+                List<ResourceLocation> audioMirrors = this.resourceInfo.Mirrors.Where(m => m.AudioOnly).OrderByDescending(m => m.Bitrate).ToList();
                 if (audioMirrors != null && audioMirrors.Count > 0)
                 {
                     return new List<ResourceLocation>()
@@ -950,13 +950,13 @@ namespace VDownloader.UI.ViewModel
 
             // This default pick, the highest-quality mirror with a URL, is used only for the audio
             // cases below; for video, the ranked lists built later take over.
-            ResourceLocation suitableMirror = candidates.Where<ResourceLocation>((ResourceLocation m) => {
+            ResourceLocation suitableMirror = candidates.Where(m => {
                 if (m == null)
                 {
                     return false;
                 }
                 return !string.IsNullOrEmpty(m.URL);
-            }).OrderByDescending<ResourceLocation, int>((ResourceLocation m) => m.VideoStreamQuality).FirstOrDefault<ResourceLocation>();
+            }).OrderByDescending(m => m.VideoStreamQuality).FirstOrDefault();
             if (this.ConversionProfile.TryOriginal)
             {
                 VideoStreamTypes? preferedStreamType = this.ConversionProfile.PreferedStreamType;
@@ -967,7 +967,7 @@ namespace VDownloader.UI.ViewModel
                     // kept. If neither exists, the returned list is empty.
                     if (this.ConversionProfile.Identity.Contains("Audio") || this.ConversionProfile.FileFormat == ".mp3")
                     {
-                        suitableMirror = candidates.Where<ResourceLocation>((ResourceLocation m) => {
+                        suitableMirror = candidates.Where(m => {
                             if (m == null)
                             {
                                 return false;
@@ -985,10 +985,10 @@ namespace VDownloader.UI.ViewModel
                                 return false;
                             }
                             return m.RawStreamType.ToLower() == "mp4";
-                        }).OrderByDescending<ResourceLocation, int>((ResourceLocation m) => m.Bitrate).FirstOrDefault<ResourceLocation>();
+                        }).OrderByDescending(m => m.Bitrate).FirstOrDefault();
                         if (suitableMirror == null)
                         {
-                            suitableMirror = candidates.Where<ResourceLocation>((ResourceLocation m) => {
+                            suitableMirror = candidates.Where(m => {
                                 if (m == null)
                                 {
                                     return false;
@@ -998,7 +998,7 @@ namespace VDownloader.UI.ViewModel
                                     return false;
                                 }
                                 return m.RelatedResource == null;
-                            }).OrderBy<ResourceLocation, int>((ResourceLocation m) => m.VideoStreamQuality).FirstOrDefault<ResourceLocation>();
+                            }).OrderBy(m => m.VideoStreamQuality).FirstOrDefault();
                         }
                         if (suitableMirror == null)
                         {
@@ -1019,7 +1019,7 @@ namespace VDownloader.UI.ViewModel
                             from m in candidates
                             where (m == null ? false : m.VideoStreamQuality < nextQualityLevel) && m.StreamType == this.ConversionProfile.PreferedStreamType && !string.IsNullOrEmpty(m.URL)
                             orderby m.VideoStreamQuality descending
-                            select m).ToList<ResourceLocation>();
+                            select m).ToList();
                     }
                     else
                     {
@@ -1027,7 +1027,7 @@ namespace VDownloader.UI.ViewModel
                             from m in candidates
                             where (m == null ? false : m.VideoStreamQuality < nextQualityLevel) && m.StreamType == this.ConversionProfile.PreferedStreamType && !string.IsNullOrEmpty(m.URL)
                             orderby m.VideoStreamQuality descending
-                            select m).ToList<ResourceLocation>();
+                            select m).ToList();
                     }
                 }
             }
@@ -1040,7 +1040,7 @@ namespace VDownloader.UI.ViewModel
                 {
                     if (this.ConversionProfile.Identity.Contains("Audio") || this.ConversionProfile.FileFormat == ".mp3")
                     {
-                        suitableMirror = candidates.Where<ResourceLocation>((ResourceLocation m) => {
+                        suitableMirror = candidates.Where(m => {
                             if (m == null)
                             {
                                 return false;
@@ -1058,10 +1058,10 @@ namespace VDownloader.UI.ViewModel
                                 return false;
                             }
                             return m.RawStreamType.ToLower() == "mp4";
-                        }).OrderByDescending<ResourceLocation, int>((ResourceLocation m) => m.Bitrate).FirstOrDefault<ResourceLocation>();
+                        }).OrderByDescending(m => m.Bitrate).FirstOrDefault();
                         if (suitableMirror == null)
                         {
-                            suitableMirror = candidates.Where<ResourceLocation>((ResourceLocation m) => {
+                            suitableMirror = candidates.Where(m => {
                                 if (m == null)
                                 {
                                     return false;
@@ -1071,7 +1071,7 @@ namespace VDownloader.UI.ViewModel
                                     return false;
                                 }
                                 return m.RelatedResource == null;
-                            }).OrderBy<ResourceLocation, int>((ResourceLocation m) => m.VideoStreamQuality).FirstOrDefault<ResourceLocation>();
+                            }).OrderBy(m => m.VideoStreamQuality).FirstOrDefault();
                         }
                         if (suitableMirror == null)
                         {
@@ -1087,13 +1087,13 @@ namespace VDownloader.UI.ViewModel
                         from m in candidates
                         where (m == null ? false : m.VideoStreamQuality <= Utils.NextQualityLevel(qualityIndex)) && !string.IsNullOrEmpty(m.URL)
                         orderby m.VideoStreamQuality descending
-                        select m).ToList<ResourceLocation>();
+                        select m).ToList();
                 }
                 else
                 {
                     if (this.ConversionProfile.Identity.Contains("Audio") || this.ConversionProfile.FileFormat == ".mp3")
                     {
-                        suitableMirror = candidates.Where<ResourceLocation>((ResourceLocation m) => {
+                        suitableMirror = candidates.Where(m => {
                             if (m == null)
                             {
                                 return false;
@@ -1111,10 +1111,10 @@ namespace VDownloader.UI.ViewModel
                                 return false;
                             }
                             return m.RawStreamType.ToLower() == "mp4";
-                        }).OrderByDescending<ResourceLocation, int>((ResourceLocation m) => m.Bitrate).FirstOrDefault<ResourceLocation>();
+                        }).OrderByDescending(m => m.Bitrate).FirstOrDefault();
                         if (suitableMirror == null)
                         {
-                            suitableMirror = candidates.Where<ResourceLocation>((ResourceLocation m) => {
+                            suitableMirror = candidates.Where(m => {
                                 if (m == null)
                                 {
                                     return false;
@@ -1124,7 +1124,7 @@ namespace VDownloader.UI.ViewModel
                                     return false;
                                 }
                                 return m.RelatedResource == null;
-                            }).OrderBy<ResourceLocation, int>((ResourceLocation m) => m.VideoStreamQuality).FirstOrDefault<ResourceLocation>();
+                            }).OrderBy(m => m.VideoStreamQuality).FirstOrDefault();
                         }
                         if (suitableMirror == null)
                         {
@@ -1140,7 +1140,7 @@ namespace VDownloader.UI.ViewModel
                         from m in candidates
                         where (m == null ? false : m.VideoStreamQuality <= Utils.NextQualityLevel(qualityIndex)) && !string.IsNullOrEmpty(m.URL)
                         orderby m.VideoStreamQuality descending
-                        select m).ToList<ResourceLocation>();
+                        select m).ToList();
                 }
                 if (resourceLocations == null)
                 {
@@ -1150,7 +1150,7 @@ namespace VDownloader.UI.ViewModel
             }
             // The result is a new list, so callers never hold resourceInfo's own collection.
             List<ResourceLocation> result = new List<ResourceLocation>();
-            Utils.Add<ResourceLocation>(result, resourceLocations);
+            Utils.Add(result, resourceLocations);
             return result;
         }
 
@@ -1187,9 +1187,8 @@ namespace VDownloader.UI.ViewModel
                 // array.
                 if (fileName.Contains("length") && this.resourceInfo.Duration != null)
                 {
-                    string[] durationParts = this.resourceInfo.Duration.Split(new char[] { Convert.ToChar(":") });
-                    string length = string.Empty;
-                    length = (durationParts.Length != 3 ? string.Concat(durationParts[0], "m", durationParts[1], "s") : string.Concat(durationParts[0], "h", durationParts[1], "m", durationParts[2], "s"));
+                    string[] durationParts = this.resourceInfo.Duration.Split(':');
+                    string length = (durationParts.Length != 3 ? string.Concat(durationParts[0], "m", durationParts[1], "s") : string.Concat(durationParts[0], "h", durationParts[1], "m", durationParts[2], "s"));
                     length = length.Replace("00h", string.Empty);
                     fileName = fileName.Replace("%length", length);
                 }
@@ -1203,9 +1202,8 @@ namespace VDownloader.UI.ViewModel
                 // dropped, giving "15m30s".
                 if (fileName.Contains("%download-time"))
                 {
-                    string[] downloadTimeParts = DateTime.Now.ToString("HH:mm:ss").Split(new char[] { Convert.ToChar(":") });
-                    string downloadTime = string.Empty;
-                    downloadTime = (downloadTimeParts.Length != 3 ? string.Concat(downloadTimeParts[0], "m", downloadTimeParts[1], "s") : string.Concat(downloadTimeParts[0], "h", downloadTimeParts[1], "m", downloadTimeParts[2], "s"));
+                    string[] downloadTimeParts = DateTime.Now.ToString("HH:mm:ss").Split(':');
+                    string downloadTime = (downloadTimeParts.Length != 3 ? string.Concat(downloadTimeParts[0], "m", downloadTimeParts[1], "s") : string.Concat(downloadTimeParts[0], "h", downloadTimeParts[1], "m", downloadTimeParts[2], "s"));
                     downloadTime = downloadTime.Replace("00h", string.Empty);
                     fileName = fileName.Replace("%download-time", downloadTime);
                 }
@@ -1219,9 +1217,8 @@ namespace VDownloader.UI.ViewModel
 
                 if (fileName.Contains("upload-time"))
                 {
-                    string[] uploadTimeParts = (this.resourceInfo.UploadDate.HasValue ? this.resourceInfo.UploadDate.Value.ToString("HH:mm:ss").Split(new char[] { Convert.ToChar(":") }) : DateTime.Now.ToString("HH:mm:ss").Split(new char[] { Convert.ToChar(":") }));
-                    string uploadTime = string.Empty;
-                    uploadTime = (uploadTimeParts.Length != 3 ? string.Concat(uploadTimeParts[0], "m", uploadTimeParts[1], "s") : string.Concat(uploadTimeParts[0], "h", uploadTimeParts[1], "m", uploadTimeParts[2], "s"));
+                    string[] uploadTimeParts = (this.resourceInfo.UploadDate.HasValue ? this.resourceInfo.UploadDate.Value.ToString("HH:mm:ss").Split(':') : DateTime.Now.ToString("HH:mm:ss").Split(':'));
+                    string uploadTime = (uploadTimeParts.Length != 3 ? string.Concat(uploadTimeParts[0], "m", uploadTimeParts[1], "s") : string.Concat(uploadTimeParts[0], "h", uploadTimeParts[1], "m", uploadTimeParts[2], "s"));
                     uploadTime = uploadTime.Replace("00h", string.Empty);
                     fileName = fileName.Replace("%upload-time", uploadTime);
                 }
@@ -1290,7 +1287,7 @@ namespace VDownloader.UI.ViewModel
         /// </summary>
         private string GetFileSizeFormatted(long size)
         {
-            return (size > (long)1073741824 ? string.Format("{0} GB", ((double)size / 1073741824).ToString("0.##")) : (size > (long)1048576 ? string.Format("{0} MB", ((double)size / 1048576).ToString("0.##")) : (size > 1024 ? string.Format("{0} KB", ((double)size / 1024).ToString("0.##")) : string.Format("{0} B", ((double)size).ToString("0.##"))))).Replace(",", ".");
+            return (size > 1073741824 ? string.Format("{0} GB", ((double)size / 1073741824).ToString("0.##")) : (size > 1048576 ? string.Format("{0} MB", ((double)size / 1048576).ToString("0.##")) : (size > 1024 ? string.Format("{0} KB", ((double)size / 1024).ToString("0.##")) : string.Format("{0} B", ((double)size).ToString("0.##"))))).Replace(",", ".");
         }
 
         /// <summary>
@@ -1359,7 +1356,7 @@ namespace VDownloader.UI.ViewModel
                     VideoThumbnail videoThumbnail = new VideoThumbnail()
                     {
                         ImageSource = thumbnailBitmap,
-                        Second = (int)((long)startingSecond + (long)i)
+                        Second = (int)(startingSecond + i)
                     };
                     this._parent.Dispatcher.Invoke(() => {
                         this.BufferedThumbnails.Add(videoThumbnail);
@@ -1417,7 +1414,7 @@ namespace VDownloader.UI.ViewModel
                     VideoThumbnail videoThumbnail = new VideoThumbnail()
                     {
                         ImageSource = remoteThumbnail,
-                        Second = (int)((long)startingSecond + (long)j)
+                        Second = (int)(startingSecond + j)
                     };
                     this._parent.Dispatcher.Invoke(() => {
                         this.BufferedThumbnails.Add(videoThumbnail);
@@ -1461,7 +1458,7 @@ namespace VDownloader.UI.ViewModel
 
             // For the handler named here, the site name is shown with its first letter upper-cased
             // instead of the handler name. For example, "site" becomes "Site".
-            this._videoSource = (handlerByURL.Name.ToLower() != "videoplex" ? handlerByURL.Name : string.Concat(handlerByURL.SiteName.First<char>().ToString().ToUpper(), handlerByURL.SiteName.Substring(1)));
+            this._videoSource = (handlerByURL.Name.ToLower() != "videoplex" ? handlerByURL.Name : string.Concat(handlerByURL.SiteName.First().ToString().ToUpper(), handlerByURL.SiteName.Substring(1)));
             resourceLocation.ProtocolProviderType = handlerByURL.Type.AssemblyQualifiedName;
             BaseVideoDownloader baseVideoDownloader = (BaseVideoDownloader)Activator.CreateInstance(handlerByURL.Type);
             try
@@ -1529,8 +1526,8 @@ namespace VDownloader.UI.ViewModel
                 }
                 this.attempts++;
                 BackgroundWorker backgroundWorker = new BackgroundWorker();
-                backgroundWorker.DoWork += new DoWorkEventHandler(this.VideoInfoLoader_DoWork);
-                backgroundWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.VideoInfoLoader_RunWorkerCompleted);
+                backgroundWorker.DoWork += this.VideoInfoLoader_DoWork;
+                backgroundWorker.RunWorkerCompleted += this.VideoInfoLoader_RunWorkerCompleted;
                 backgroundWorker.RunWorkerAsync();
                 return;
             }
@@ -1548,7 +1545,7 @@ namespace VDownloader.UI.ViewModel
                 }
 
                 long remoteFileSize = BaseVideoDownloader.GetRemoteFileSize(mirror.URL);
-                long relatedFileSize = (long)0;
+                long relatedFileSize = 0;
                 if (remoteFileSize > 0 && mirror.RelatedResource != null)
                 {
                     relatedFileSize = BaseVideoDownloader.GetRemoteFileSize(mirror.RelatedResource.URL);
@@ -1570,7 +1567,7 @@ namespace VDownloader.UI.ViewModel
                 from mirror in this.resourceInfo.Mirrors
                 where mirror.RelatedResource == null && !(mirror is F4MResourceLocation) && !(mirror is RtmpResourceLocation) && !mirror.AudioOnly
                 orderby mirror.VideoStreamQuality
-                select mirror).FirstOrDefault<ResourceLocation>();
+                select mirror).FirstOrDefault();
             if (previewMirror != null)
             {
                 this._mp4Url = this.filterVideoUrlForMp4(previewMirror.URL);
@@ -1594,8 +1591,8 @@ namespace VDownloader.UI.ViewModel
             // measures against UpperValue, so with UpperValue still 0 the value 0 would be
             // rejected. The UpperValue setter rejects durations of 2 seconds or less, since 0 + 1
             // + 1 = 2, and those leave UpperValue at 0.
-            this.UpperMaximum = (double)this.resourceInfo.DurationInSeconds;
-            this.UpperValue = (double)this.resourceInfo.DurationInSeconds;
+            this.UpperMaximum = this.resourceInfo.DurationInSeconds;
+            this.UpperValue = this.resourceInfo.DurationInSeconds;
             this.LowValue = 0;
             base.NotifyPropertyChanged("LowMaximum");
             base.NotifyPropertyChanged("UpperMinimum");
